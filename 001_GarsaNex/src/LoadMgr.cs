@@ -32,7 +32,7 @@ namespace GarsaNex {
 			page = page_;
 		}
 		public void Load() {
-			List<string> julst = XPLib.GetFileContents();
+			string julst = XPLib.GetFileContents();
 		}
 		public void DoLoad(string name) {
 			Scene0.chainForward2 = name;

@@ -206,7 +206,7 @@ namespace GarsaNex
                             // The offsets assume the key is followed by a colon and a quoted value
                             // ending just before the comma; the closing quote is dropped by the
                             // extra 1 in the length.
-                            type = l.Substring(pos1 + 13, pos2 - pos1 - 14);
+                            type = l.Substring(pos1 + 18, pos2 - pos1 - 19);
                         }
                         // anothor shape
                         if (!l.EndsWith("["))

@@ -5,15 +5,9 @@ using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.Net;
-using Android.Net.Wifi;
 using Android.OS;
 using Android.Provider;
-using Android.Views;
-using Android.Text.Format;
-using Android.Widget;
-using Android.Util;
 using Java.IO;
-using AndroidX.Core.Content;
 using AndroidX.DocumentFile.Provider;
 using Xamarin.Forms;
 using GarsaNex.Droid.LANRODEXGlobal;
@@ -21,9 +15,7 @@ using Xamarin.Essentials;
 using Android.Gms.Ads;
 using Application = Android.App.Application;
 using Uri = Android.Net.Uri;
-using AndroidX.AppCompat.App;
 using Java.Lang;
-using Javax.Net.Ssl;
 using Xamarin.Forms.Platform.Android;
 
 namespace GarsaNex.Droid

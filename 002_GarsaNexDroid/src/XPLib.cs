@@ -12,6 +12,8 @@ using Android.Opengl;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(GarsaNex.Droid.XPLib))]
+
 namespace GarsaNex.Droid
 {
     public class XPLib: IXPLib

@@ -89,6 +89,13 @@ namespace GarsaNex.Tests
             return bytes;
         }
 
+        /// <summary>A scene picture in the pictures folder: the blank built-in one.</summary>
+        public static void Picture(string name)
+        {
+            Directory.CreateDirectory(Pictures);
+            File.WriteAllBytes(Pictures + name, MainPage.LoadBinaryAsset("grid.png"));
+        }
+
         public static byte[] Text(string s) => System.Text.Encoding.UTF8.GetBytes(s);
 
         static float[] Quad(float x0, float x1, float z0, float z1)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Android;
@@ -134,7 +135,7 @@ namespace GarsaNex.Tests
         }
 
         [Fact]
-        public void HelpButtonShowsTheEnglishHelpPage()
+        public void HelpButtonShowsTheHelpPageOfTheLanguage()
         {
             Start(SampleActors());
             Tap(435, 45);
@@ -145,6 +146,19 @@ namespace GarsaNex.Tests
 
             Phone.Back();
             Assert.Empty(Application.Current.MainPage.Navigation.ModalStack);
+
+            var culture = CultureInfo.CurrentUICulture;
+            CultureInfo.CurrentUICulture = new CultureInfo("ja-JP");
+            try
+            {
+                Tap(435, 45);
+                Assert.Contains("file:///android_asset/local.html", Output.ToString());
+                Assert.Contains("シーンをドラッグするとカメラが回ります", Output.ToString());
+            }
+            finally
+            {
+                CultureInfo.CurrentUICulture = culture;
+            }
         }
 
         [Fact]

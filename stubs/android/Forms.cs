@@ -1,7 +1,6 @@
 // Stand-in for Xamarin.Forms' Android platform: Forms.Init installs the platform services, and
 // FormsAppCompatActivity.LoadApplication shows the app's page on the phone's window.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;

@@ -167,16 +167,27 @@ namespace GarsaNex.Tests
             Start(SampleActors());
             string dir = XPLib.FDefaultDir();
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
-            File.WriteAllText(Actors + "rec.scn", Scene.Replace("actor=\"Box.gltf\"\n", "").Replace("actor=\"Robot\"\n", "") + "frames=1 6\nframes=7 9\nstopRecording=yes\n");
+
+            // A scene that reaches stopRecording while nothing records, then Back to the title.
+            PlayScene("stop.scn", "actor=\"Walker\"\nframes=1 1\nstopRecording=yes\n");
+            Assert.True(GarsaNex.Scene.stopRecording);
+            Phone.Back();
+            Frames(2);
+
+            // A record press whose pick is cancelled writes nothing from the title.
+            Answer("");
+            Tap(45, 45);
+            Frames(3);
+            Assert.False(Directory.Exists(dir));
+
+            // Three passes of three frames, then the first frame of the stopRecording range.
+            File.WriteAllText(Actors + "rec.scn", "actor=\"Walker\"\nframes=1 3\nrepeat=3\nframes=1 3\nstopRecording=yes\n");
             Answer("Download/ISD_Projects/3D_Animation/rec.scn");
             Tap(45, 45);
             Assert.True(MainPage.page.mygl.recording);
-            Frames(12);
+            Frames(14);
             Assert.False(MainPage.page.mygl.recording);
-            int written = Directory.GetFiles(dir, "*.bmp").Length;
-            Assert.True(written > 6);
-            Frames(2);
-            Assert.Equal(written, Directory.GetFiles(dir, "*.bmp").Length);
+            Assert.Equal(10, Directory.GetFiles(dir, "*.bmp").Length);
             byte[] bmp = File.ReadAllBytes(Path.Combine(dir, "frame00000.bmp"));
             Assert.Equal((byte)'B', bmp[0]);
             Assert.Equal(54 + Phone.Width * 750 * 4, bmp.Length);

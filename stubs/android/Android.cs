@@ -209,8 +209,8 @@ namespace Android.App
         }
 
         /// <summary>
-        /// The picker: on the next frame, a path read from stdin (blank cancels) comes back as the
-        /// activity's result.
+        /// The picker: on the next frame, a path read from stdin (blank, or naming nothing, cancels)
+        /// comes back as the activity's result.
         /// </summary>
         public void StartActivityForResult(Android.Content.Intent intent, int requestCode)
         {
@@ -218,15 +218,21 @@ namespace Android.App
             {
                 bool tree = intent.Action == Android.Content.Intent.ActionOpenDocumentTree;
                 Console.WriteLine((tree ? "Pick a folder" : "Pick a file") + " (a path under " + Phone.Storage + ", blank to cancel):");
-                string path = Console.ReadLine();
-                if (string.IsNullOrWhiteSpace(path))
+                string path = Console.ReadLine()?.Trim();
+                // A phone's picker offers only what exists: a path that names nothing cancels.
+                if (!string.IsNullOrEmpty(path) && !(tree ? Directory.Exists(Path.Combine(Phone.Storage, path)) : File.Exists(Path.Combine(Phone.Storage, path))))
+                {
+                    Console.WriteLine(path + ": names no " + (tree ? "folder" : "file"));
+                    path = null;
+                }
+                if (string.IsNullOrEmpty(path))
                 {
                     OnActivityResult(requestCode, Result.Canceled, null);
                     return;
                 }
                 var data = new Android.Content.Intent(intent.Action)
                 {
-                    Data = Android.Net.Uri.FromPath(tree ? "tree" : "document", path.Trim()),
+                    Data = Android.Net.Uri.FromPath(tree ? "tree" : "document", path),
                     Flags = Android.Content.ActivityFlags.GrantReadUriPermission | Android.Content.ActivityFlags.GrantWriteUriPermission,
                 };
                 OnActivityResult(requestCode, Result.Ok, data);

@@ -1,15 +1,17 @@
 // Stand-in for the phone: one window (OpenTK) whose frames draw the page's OpenGLView, a touch
-// screen (mouse: click taps, drag pans), the Back key (Escape), alerts and modal pages printed on
-// stdout, and the main-thread queue, ticker and timers that Xamarin.Forms runs on.
+// screen (mouse: click taps, drag pans), the Back key (Escape), the Home button (Home), alerts and
+// modal pages printed on stdout, and the main-thread queue, ticker and timers that Xamarin.Forms runs on.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using OpenTK;
 using OpenTK.Graphics;
 using OpenTK.Input;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
+using ClearBufferMask = OpenTK.Graphics.ES30.ClearBufferMask;
 using GL = OpenTK.Graphics.ES30.GL;
 
 namespace Android
@@ -25,6 +27,7 @@ namespace Android
         static readonly object alerts = new object();
         static GameWindow window;
         static bool closed;
+        static bool home;
         static global::Android.App.Activity activity;
         static Xamarin.Forms.Application application;
         static Point? press;
@@ -39,8 +42,16 @@ namespace Android
                 window.MouseDown += (s, e) => Press(e.X, e.Y);
                 window.MouseMove += (s, e) => Move(e.X, e.Y);
                 window.MouseUp += (s, e) => Release(e.X, e.Y);
-                window.KeyDown += (s, e) => { if (e.Key == Key.Escape) Back(); };
-                window.Closing += (s, e) => { closed = true; application?.SendSleep(); };
+                window.KeyDown += (s, e) =>
+                {
+                    if (e.Key == Key.Escape) Back();
+                    if (e.Key == Key.Home) Home();
+                };
+                window.Closing += (s, e) =>
+                {
+                    closed = true;
+                    if (!home) application?.SendSleep();
+                };
                 window.Visible = true;
                 MessagingCenter.Subscribe<Page, AlertArguments>(alerts, "Xamarin.SendAlert", (page, args) =>
                 {
@@ -57,12 +68,19 @@ namespace Android
             return activity;
         }
 
-        /// <summary>Frames until the activity finishes or the window is closed.</summary>
+        /// <summary>
+        /// Frames at 60 a second, as a phone's display draws them, until the activity finishes or
+        /// the window is closed.
+        /// </summary>
         public static void Run()
         {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             while (!closed && !activity.IsFinishing)
             {
+                clock.Restart();
                 Frame();
+                TimeSpan rest = TimeSpan.FromSeconds(1.0 / 60) - clock.Elapsed;
+                if (rest > TimeSpan.Zero) Thread.Sleep(rest);
             }
             window.Dispose();
         }
@@ -72,6 +90,14 @@ namespace Android
             window.ProcessEvents();
             if (closed) return;
             window.MakeCurrent();
+            if (home)
+            {
+                // The phone shows its home screen: none of the app runs.
+                GL.ClearColor(0, 0, 0, 1);
+                GL.Clear(ClearBufferMask.ColorBufferBit);
+                window.SwapBuffers();
+                return;
+            }
             for (int n = queue.Count; n > 0; n--)
             {
                 queue.Dequeue()();
@@ -238,6 +264,20 @@ namespace Android
             else if (!application.MainPage.SendBackButtonPressed())
             {
                 activity.Finish();
+            }
+        }
+
+        /// <summary>The Home button: the app goes to sleep; again, it resumes.</summary>
+        static void Home()
+        {
+            home = !home;
+            if (home)
+            {
+                application.SendSleep();
+            }
+            else
+            {
+                application.SendResume();
             }
         }
 

@@ -219,8 +219,9 @@ namespace Android.App
                 bool tree = intent.Action == Android.Content.Intent.ActionOpenDocumentTree;
                 Console.WriteLine((tree ? "Pick a folder" : "Pick a file") + " (a path under " + Phone.Storage + ", blank to cancel):");
                 string path = Console.ReadLine()?.Trim();
+                string named = Path.Combine(Phone.Storage, path ?? "");
                 // A phone's picker offers only what exists: a path that names nothing cancels.
-                if (!string.IsNullOrEmpty(path) && !(tree ? Directory.Exists(Path.Combine(Phone.Storage, path)) : File.Exists(Path.Combine(Phone.Storage, path))))
+                if (!string.IsNullOrEmpty(path) && !(tree ? Directory.Exists(named) : File.Exists(named)))
                 {
                     Console.WriteLine(path + ": names no " + (tree ? "folder" : "file"));
                     path = null;

@@ -1,6 +1,7 @@
 // Stand-in for the phone: one window (OpenTK) whose frames draw the page's OpenGLView, a touch
 // screen (mouse: click taps, drag pans), the Back key (Escape), the Home button (Home), alerts and
-// modal pages printed on stdout, and the main-thread queue, ticker and timers that Xamarin.Forms runs on.
+// modal pages printed on stdout, and the main-thread queue, ticker and timers that Xamarin.Forms
+// runs on.
 using System;
 using System.Collections.Generic;
 using System.IO;

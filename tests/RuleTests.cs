@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -44,6 +45,7 @@ namespace GarsaNex.Tests
             {
                 ("Z.ddh", Text(vanimDdh)), ("Z.dat", Deflate(Floats(frames))),
                 ("T.ddh", Text(tanimDdh)), ("T.dat", Floats(start.Concat(mesh).Concat(next).ToArray())),
+                ("NoDat.ddh", Text(vanimDdh)), ("NoDdh.dat", Floats(frames)),
             });
 
             var z = new Shape("Z");
@@ -65,6 +67,13 @@ namespace GarsaNex.Tests
             Assert.Equal(3, capsule.pose(9));
             Assert.Equal(new[] { 1f, 1f, 1f }, new[] { capsule.size(0), capsule.size(1), capsule.size(2) });
             Assert.Equal(2, polygon.size(2));
+
+            // An actor missing its binary or its descriptor is a plain sphere.
+            foreach (var missing in new[] { new Shape("NoDat"), new Shape("NoDdh") })
+            {
+                Assert.Equal(Shape.SHAPETYPE_SPHERE, missing.type);
+                Assert.Null(missing.vanim);
+            }
         }
 
         [Fact]
@@ -109,10 +118,21 @@ namespace GarsaNex.Tests
             Start(SampleActors());
             MyOpenGL gl = MainPage.page.mygl;
             gl.CleanUpScene();
-            var scene = new ScriptedScene(
-                "picfile=\"wall.png\" // a comment\npicfile=\"missing.png\"\npicstage=\"wall.png\"\nground=yes\n" +
-                "actor=\"Walker\"\nscale=2\nrotateZ=90\npositionXY=1 2\ncamera=0 -9 2 0 0 1 pan\nlight=1 2 3\n" +
-                "actor=\"Robot\"\nframes=2 2\ncamera=4 -4 4 0 0 0 arc\npositionXY=5 6\n", true);
+            // Decimal points read the same on a phone whose language writes decimal commas.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            ScriptedScene scene;
+            try
+            {
+                scene = new ScriptedScene(
+                    "picfile=\"wall.png\" // a comment\npicfile=\"missing.png\"\npicstage=\"wall.png\"\nground=yes\n" +
+                    "actor=\"Walker\"\nscale=2\nrotateZ=90\npositionXY=1.5 2\ncamera=0 -9 2 0 0 1 pan\nlight=1 2 3\n" +
+                    "actor=\"Robot\"\nframes=2 2\ncamera=4 -4 4 0 0 0 arc\npositionXY=5 6\n", true);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Equal(2, gl.TexDictionary["wall"]);
             Assert.Equal(0, gl.TexDictionary["missing"]);
@@ -123,7 +143,7 @@ namespace GarsaNex.Tests
             Shape walker = gl.LocalShapes[0], robot = gl.LocalShapes[1];
             Assert.Equal(2, walker.vanim.subshapes[0].size(0));
             Assert.Equal(1, walker.vanim.pose[1], 5);
-            Assert.Equal(new[] { 1f, 2f }, new[] { walker.vanim.pose[9], walker.vanim.pose[10] });
+            Assert.Equal(new[] { 1.5f, 2f }, new[] { walker.vanim.pose[9], walker.vanim.pose[10] });
             Assert.Equal(new float[] { 1, 2, 3 }, gl.lightPosL);
             // The first range of an actor applies at once: its camera wins over the earlier one.
             Assert.Equal(new float[] { 4, -4, 4, 0, 0, 0, 0 }, gl.Camera);
@@ -134,6 +154,14 @@ namespace GarsaNex.Tests
             gl.Scene = scene;
             Frames(1);
             Assert.True(Count((r, g, b) => r > 100 && g > 100 && b > 100) > 10000);
+
+            // The backdrop's texture runs on round it: no face away from the poles spans half of it.
+            float[] sky = ShapeWorker.Instance().getBuf(Shape.SHAPETYPE_RSPHERE | Shape.SHAPETYPE_HASTEXTURE);
+            for (int i = 0; i < sky.Length; i += 24)
+            {
+                float[] s = { sky[i + 6], sky[i + 14], sky[i + 22] }, t = { sky[i + 7], sky[i + 15], sky[i + 23] };
+                if (t.Min() > 0 && t.Max() < 1) Assert.True(s.Max() - s.Min() < 0.5f);
+            }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.Collections.Generic;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -198,11 +199,11 @@ namespace GarsaNex
 
 		/// <summary>
 		/// The descriptor is "key=value" lines. A first line with no '=' hands the whole input to
-		/// the glTF reader instead.
+		/// the glTF reader instead. A missing binary or descriptor gives a white sphere.
 		/// </summary>
 		Shape (byte [] data_, string desc)
 		{
-			if (data_ == null)
+			if (data_ == null || desc == "")
 			{
 				data = new float [] { 19, SHAPETYPE_SPHERE, 
 					1,0,0, 0,1,0, 0,0,1, 0,0,0, 2,2,2, 0x00ffffff, 0f };
@@ -214,6 +215,7 @@ namespace GarsaNex
 				iVBO = -1;
 				glColor = new float [3] { diffuse(0), diffuse(1), diffuse(2) };
 				tex_i = (int) para(0);
+				return;
 			}
 			
 			byte [] raw = data_;
@@ -313,9 +315,9 @@ namespace GarsaNex
 					{
 						s.glColor = new float[3];
 						string[] ww = value.Split(' ');
-						s.glColor[0] = float.Parse(ww[0]);
-						s.glColor[1] = float.Parse(ww[1]);
-						s.glColor[2] = float.Parse(ww[2]);
+						s.glColor[0] = float.Parse(ww[0], CultureInfo.InvariantCulture);
+						s.glColor[1] = float.Parse(ww[1], CultureInfo.InvariantCulture);
+						s.glColor[2] = float.Parse(ww[2], CultureInfo.InvariantCulture);
 					}
 				}
 				// Every frame gets a slot for every subshape, so each frame must store all
@@ -463,9 +465,9 @@ namespace GarsaNex
                     else if (key == "color")
                     {
                         string[] ww = value.Split(' ');
-                        color[0] = float.Parse(ww[0]);
-                        color[1] = float.Parse(ww[1]);
-                        color[2] = float.Parse(ww[2]);
+                        color[0] = float.Parse(ww[0], CultureInfo.InvariantCulture);
+                        color[1] = float.Parse(ww[1], CultureInfo.InvariantCulture);
+                        color[2] = float.Parse(ww[2], CultureInfo.InvariantCulture);
                     }
 					else if (key == "length")
 					{

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using OpenTK.Graphics.ES30;
 
@@ -161,16 +162,16 @@ namespace GarsaNex
                             // Keys before any actor line would have no agent to use.
                             if (agent.shape.vanim != null)
                             {
-                                agent.shape.vanim.SetScale(float.Parse(value));
+                                agent.shape.vanim.SetScale(float.Parse(value, CultureInfo.InvariantCulture));
                             }
                             else if (agent.shape.tanim != null)
                             {
-                                agent.shape.tanim.SetScale(float.Parse(value));
+                                agent.shape.tanim.SetScale(float.Parse(value, CultureInfo.InvariantCulture));
                             }
                         }
                         else
                         {
-                            frames.scale = new float[] { float.Parse(value) };
+                            frames.scale = new float[] { float.Parse(value, CultureInfo.InvariantCulture) };
                         }
                         continue;
                     }
@@ -178,11 +179,11 @@ namespace GarsaNex
                     {
                         if (frames == null)
                         {
-                            agent.shape.SetZRotation(float.Parse(value));
+                            agent.shape.SetZRotation(float.Parse(value, CultureInfo.InvariantCulture));
                         }
                         else
                         {
-                            frames.rot = new float[] { float.Parse(value) };
+                            frames.rot = new float[] { float.Parse(value, CultureInfo.InvariantCulture) };
                         }
                         continue;
                     }
@@ -191,9 +192,9 @@ namespace GarsaNex
                         // Values are split on single spaces, so doubled spaces give empty parts
                         // that fail to parse.
                         string[] w = value.Split(' ');
-                        float x = float.Parse(w[0]);
+                        float x = float.Parse(w[0], CultureInfo.InvariantCulture);
 
-                        float y = float.Parse(w[1]);
+                        float y = float.Parse(w[1], CultureInfo.InvariantCulture);
                         if (frames == null)
                         {
                             if (agent.shape.vanim != null)
@@ -217,9 +218,9 @@ namespace GarsaNex
                     if (part2 == "deltaXY")
                     {
                         string[] w = value.Split(' ');
-                        float x = float.Parse(w[0]);
+                        float x = float.Parse(w[0], CultureInfo.InvariantCulture);
 
-                        float y = float.Parse(w[1]);
+                        float y = float.Parse(w[1], CultureInfo.InvariantCulture);
                         // Needs an open frames line to belong to.
                         frames.delta = new float[] { x, y };
                         continue;
@@ -313,12 +314,12 @@ namespace GarsaNex
                                 }
                                 else
                                 {
-                                    cam[6] = float.Parse(st);
+                                    cam[6] = float.Parse(st, CultureInfo.InvariantCulture);
                                 }
                             }
                             else
                             {
-                                cam[i] = float.Parse(st);
+                                cam[i] = float.Parse(st, CultureInfo.InvariantCulture);
                             }
                             i++;
                         }
@@ -341,7 +342,7 @@ namespace GarsaNex
                         foreach (string st in w)
                         {
                             // More than three values overrun the array.
-                            lightPosL[i] = float.Parse(st);
+                            lightPosL[i] = float.Parse(st, CultureInfo.InvariantCulture);
                             i++;
                         }
                         if (frames == null)
@@ -436,9 +437,9 @@ namespace GarsaNex
                     {
                         ag.shape.hide = true;
                     }
-                    if (((ScriptedAgent)ag).frameList[0].texname != null)
+                    if (((ScriptedAgent)ag).frameList[0].texname != null && Scene.nabeverseView.TexDictionary.ContainsKey(((ScriptedAgent)ag).frameList[0].texname))
                     {
-                        // Unlike Update, this lookup has no key check.
+                        // As in Update, only a texture already in the dictionary is applied.
                         ag.shape.tanim.shapes[((ScriptedAgent)ag).frameList[0].texshape].tex_i = Scene.nabeverseView.TexDictionary[((ScriptedAgent)ag).frameList[0].texname];
                     }
                 }
@@ -448,8 +449,7 @@ namespace GarsaNex
         public override bool Update()
         {
 
-            // Back ends the scene before agents update; Chain then runs with chainForward still
-            // null.
+            // Back ends the scene before agents update; Chain then returns to the title scene.
             if (chainBack)
             {
                 return false;
@@ -471,9 +471,13 @@ namespace GarsaNex
             Scene.nabeverseView.CleanUpScene();
 
             int index;
+            if (chainBack)
+            {
+                Scene.nabeverseView.Scene = new Scene0();
+            }
             // A path with '/' changes basedir, so later relative names resolve from the new
             // folder.
-            if ((index = chainForward.LastIndexOf('/')) >= 0)
+            else if ((index = chainForward.LastIndexOf('/')) >= 0)
             {
                 if (chainForward.StartsWith("../"))
                 {

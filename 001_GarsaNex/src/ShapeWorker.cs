@@ -365,9 +365,9 @@ namespace GarsaNex
                     sphere_normall[p].z = 2f * sphere_verticesl[p].lz * (reverse ? -1 : 1);
 
                     // Reversing s mirrors the texture for viewing from inside. Values go 0.5 down
-                    // to 0.05 for i < 10, then 1.0 down to 0.55, so s stays in the range 0 to 1.
+                    // to 0 for i <= 10, then 0.95 down to 0.55, so s stays in the range 0 to 1.
                     if (reverse)
-                        if (i < SPHERE_GRANULARITY)
+                        if (i <= SPHERE_GRANULARITY)
                             sphere_vertex_s[p] = 0.5f - (float)i / 20;
                         else
                             sphere_vertex_s[p] = 1.5f - (float)i / 20;

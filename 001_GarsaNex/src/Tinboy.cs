@@ -42,7 +42,7 @@ namespace GarsaNex
                 circle.owner = this;
                 circle.AddToTemp();
             }
-            else if (shape1.vanim.currentFrame == 71)
+            else if (shape1.vanim.currentFrame == 71 && circle != null)
             {
                 circle.RemoveFromTemp();
                 circle = null;

@@ -184,6 +184,8 @@ namespace GarsaNex.Droid
             }
             catch (Java.Lang.Exception e)
             {
+                // Partial text is dropped, so nothing is handed to DoLoad below.
+                body = null;
                 return null;
             }
             finally
@@ -194,14 +196,14 @@ namespace GarsaNex.Droid
                     inFile.Close();
                 pfd.Close();
 
-                // This runs in finally, so it also runs after the catch has chosen to return null.
-                // If the FileReader constructor threw, body is still null here.
-                ret = body.ToString();
+                // This runs in finally, so it also runs after the catch has chosen to return null;
+                // body is null then.
+                ret = body?.ToString();
 
                 // Only the scene file read passes true. Its text is stored as the scene
                 // description and handed to DoLoad, while actor reads pass false and only return
                 // the text.
-                if (getAccess)
+                if (getAccess && ret != null)
                 {
                     MainPage.sceneDesc = ret;
                     MainPage.loadMgr.DoLoad(MainPage.sceneDesc);
@@ -227,9 +229,9 @@ namespace GarsaNex.Droid
                     if (MainPage.TextAssetDictionary.ContainsKey(file.Name))
                         return MainPage.TextAssetDictionary[file.Name];
                     var v = ReadFromUri(file.Uri,false);
-                        // The result is cached even when ReadFromUri returns null, so a failed
-                        // read stays cached as null under that name.
-                        MainPage.TextAssetDictionary.Add(file.Name, v);
+                        // A failed read (null) is not cached, so the next call reads again.
+                        if (v != null)
+                            MainPage.TextAssetDictionary.Add(file.Name, v);
                     return v;
                 }
             }
@@ -249,7 +251,8 @@ namespace GarsaNex.Droid
                     if (MainPage.BinaryAssetDictionary.ContainsKey(file.Name))
                         return MainPage.BinaryAssetDictionary[file.Name];
                     var v = ReadBinaryFromUri(file.Uri);
-                    MainPage.BinaryAssetDictionary.Add(file.Name, v);
+                    if (v != null)
+                        MainPage.BinaryAssetDictionary.Add(file.Name, v);
                     return v;
                 }
             }
@@ -284,14 +287,13 @@ namespace GarsaNex.Droid
                     if (cmd == "picfile")
                     {
                         // A value starting with a quote has its first and last characters removed,
-                        // on the assumption that it ends with a closing quote. An empty value
-                        // makes param[0] throw.
-                        if (param[0] == '"')
+                        // on the assumption that it ends with a closing quote.
+                        if (param.Length > 1 && param[0] == '"')
                             param = param.Substring(1, param.Length - 2);
                     }
                     else if (cmd == "agent" || cmd == "stage" || cmd == "actor")
                     {
-                        if (param[0] == '"')
+                        if (param.Length > 1 && param[0] == '"')
                             param = param.Substring(1, param.Length - 2);
                         // Each agent, stage or actor name loads two files from the actor folder,
                         // "name.ddh" as text and "name.dat" as binary, and both are cached.

@@ -78,7 +78,7 @@ namespace GarsaNex.Droid
             byte[]? bytes = null;
             try
             {
-                var stream = MainActivity.activity.ContentResolver.OpenInputStream(Uri.Parse(uri));
+                using var stream = MainActivity.activity.ContentResolver.OpenInputStream(Uri.Parse(uri));
                 MemoryStream memoryStream = new MemoryStream();
                 stream.CopyTo(memoryStream);
                 stream.Close();

@@ -32,7 +32,7 @@ namespace GarsaNex {
 			page = page_;
 		}
 		public void Load() {
-			string julst = XPLib.GetFileContents();
+			XPLib.GetFileContents();
 		}
 		public void DoLoad(string name) {
 			Scene0.chainForward2 = name;

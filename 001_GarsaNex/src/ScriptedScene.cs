@@ -129,13 +129,12 @@ namespace GarsaNex
 
                         if (!Scene.nabeverseView.TexDictionary.ContainsKey(value.Split('.')[0]))
                         {
-                            byte[] res;
                             int index;
 
                             index = Scene.nabeverseView.TextureImages.Count;
                             // Unlike picfile, the result of the load is added even when it is
                             // null.
-                            Scene.nabeverseView.TextureImages.Add(res = MainPage.LoadBinaryAsset(value));
+                            Scene.nabeverseView.TextureImages.Add(MainPage.LoadBinaryAsset(value));
                             Scene.nabeverseView.TexDictionary.Add(value.Split('.')[0], index);
                         }
 

@@ -210,7 +210,6 @@ namespace GarsaNex
 				offset = 0;
 				hasTexture = false;
 				type = (int) data[offset + 1];
-				hasTexture = false;
 				buf = null;
 				iVBO = -1;
 				glColor = new float [3] { diffuse(0), diffuse(1), diffuse(2) };

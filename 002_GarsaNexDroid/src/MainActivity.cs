@@ -39,7 +39,7 @@ namespace GarsaNex.Droid
             Forms.Init(this, savedInstanceState);
             MobileAds.Initialize(this.ApplicationContext);
             LoadApplication(new App());
-            var result = await CheckAndRequestMediaPermission();
+            await CheckAndRequestMediaPermission();
         }
 
     public async Task<PermissionStatus> CheckAndRequestMediaPermission()
@@ -129,7 +129,6 @@ namespace GarsaNex.Droid
                 System.IO.MemoryStream ms = new System.IO.MemoryStream();
                 byte[] buff = new byte[1024 * 1024];
                 int readSize = 0;
-                int totalSize = 0;
                 while (true)
                 {
                     // The file is read in 1 MiB chunks until Read returns zero or less. A 2.5 MiB
@@ -138,7 +137,6 @@ namespace GarsaNex.Droid
                     if (readSize <= 0)
                         break;
                     ms.Write(buff, 0, readSize);
-                    totalSize += readSize;
                 }
                 inFile.Close();
                 ret = ms.ToArray();
@@ -330,7 +328,7 @@ namespace GarsaNex.Droid
                             return;
                         }
 
-                        string sceneDesc = ReadFromUri(data.Data, true);
+                        ReadFromUri(data.Data, true);
                     }
                     break;
                 case 7008:

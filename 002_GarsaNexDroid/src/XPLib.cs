@@ -38,7 +38,6 @@ namespace GarsaNex.Droid
             var intent = new Android.Content.Intent(Android.Content.Intent.ActionOpenDocument);
             intent.AddCategory(Android.Content.Intent.CategoryOpenable);
             intent.SetType("*/*");
-            string[] mimetypes = { "*/*" };
 
             var activity = Xamarin.Forms.Forms.Context as FormsAppCompatActivity;
             activity.StartActivityForResult(intent, 7007);
@@ -52,8 +51,7 @@ namespace GarsaNex.Droid
             // The tree is treated as reachable only if listing it yields at least one file, so an
             // empty folder counts as no access.
             var actorsDocuments = DocumentFile.FromTreeUri(MainActivity.activity, Uri.Parse(MainActivity.actorUriString));
-            var aa = actorsDocuments.ListFiles();
-            if (aa.Length > 0)
+            if (actorsDocuments.ListFiles().Length > 0)
             {
                 MainActivity.activity.actorsUri = Uri.Parse(MainActivity.actorUriString);
                 return true;

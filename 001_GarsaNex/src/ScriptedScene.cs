@@ -38,40 +38,38 @@ namespace GarsaNex
                 return;
             }
 
-            string[] s = sceneDesc.Split('\n');
+            string[] lines = sceneDesc.Split('\n');
             ScriptedAgent agent = null;
             ScriptedAgent.Frames frames = null;
 
-            foreach (string t in s)
+            foreach (string line in lines)
             {
-                string u = t;
-
                 // Everything from "//" on is a comment, so "//" cannot appear inside a value.
-                int commentIndex = u.IndexOf("//");
-                string part1;
+                int commentIndex = line.IndexOf("//");
+                string text;
                 if (commentIndex >= 0)
                 {
-                    part1 = u.Substring(0, commentIndex);
+                    text = line.Substring(0, commentIndex);
                 }
                 else
                 {
-                    part1 = u;
+                    text = line;
                 }
                 // Strips a leading byte order mark so the first key still matches.
-                if (part1.Length > 0 && part1[0] == 65279)
+                if (text.Length > 0 && text[0] == 65279)
                 {
-                    part1 = part1.Substring(1);
+                    text = text.Substring(1);
                 }
                 // Splits on every '=', so a value holding '=' loses everything after it.
-                string[] v = part1.Split('=');
+                string[] keyValue = text.Split('=');
 
-                if (v.Length >= 2)
+                if (keyValue.Length >= 2)
 
                 {
-                    string part2 = v[0].Trim();
-                    string value = v[1].Trim();
+                    string key = keyValue[0].Trim();
+                    string value = keyValue[1].Trim();
 
-                    if (part2 == "picfile")
+                    if (key == "picfile")
                     {
                         // Quotes are taken off by dropping the first and last characters, so an
                         // opening quote needs a closing one.
@@ -104,7 +102,7 @@ namespace GarsaNex
                         continue;
                     }
 
-                    if (part2 == "agent" || part2 == "stage" || part2 == "actor")
+                    if (key == "agent" || key == "stage" || key == "actor")
                     {
                         if (value[0] == '"')
                         {
@@ -120,7 +118,7 @@ namespace GarsaNex
                     }
 
 
-                    if (part2 == "picstage")
+                    if (key == "picstage")
                     {
                         if (value[0] == '"')
                         {
@@ -139,20 +137,20 @@ namespace GarsaNex
                         }
 
                         value = value.Split('.')[0];
-                        float[] laydrops = { 19,140, 1,0,0, 0,1,0, 0,0,1, 0,0,0,   100,100,100, 16777215,0,
+                        float[] backdrops = { 19,140, 1,0,0, 0,1,0, 0,0,1, 0,0,0,   100,100,100, 16777215,0,
 							     19,141, 1,0,0, 0,1,0, 0,0,1, -2.5f,-2.5f,0, 5,5,5, 16777215,0,
                         };
 
                         if (Scene.nabeverseView.TexDictionary.ContainsKey(value))
                         {
                             // Index 18 is the last value of the first record, the backdrop.
-                            laydrops[18] = Scene.nabeverseView.TexDictionary[value];
+                            backdrops[18] = Scene.nabeverseView.TexDictionary[value];
                         }
-                        new Shape(laydrops, 0).AddToSet();
+                        new Shape(backdrops, 0).AddToSet();
                         continue;
                     }
 
-                    if (part2 == "scale")
+                    if (key == "scale")
                     {
                         // Before any frames line the value applies now; after one it is saved for
                         // that range's boundary.
@@ -174,7 +172,7 @@ namespace GarsaNex
                         }
                         continue;
                     }
-                    if (part2 == "rotateZ")
+                    if (key == "rotateZ")
                     {
                         if (frames == null)
                         {
@@ -186,7 +184,7 @@ namespace GarsaNex
                         }
                         continue;
                     }
-                    if (part2 == "positionXY")
+                    if (key == "positionXY")
                     {
                         // Values are split on single spaces, so doubled spaces give empty parts
                         // that fail to parse.
@@ -214,7 +212,7 @@ namespace GarsaNex
                         continue;
                     }
 
-                    if (part2 == "deltaXY")
+                    if (key == "deltaXY")
                     {
                         string[] w = value.Split(' ');
                         float x = float.Parse(w[0], CultureInfo.InvariantCulture);
@@ -225,7 +223,7 @@ namespace GarsaNex
                         continue;
                     }
 
-                    if (part2 == "frames")
+                    if (key == "frames")
                     {
                         string[] w = value.Split(' ');
                         frames = new ScriptedAgent.Frames();
@@ -255,12 +253,12 @@ namespace GarsaNex
                         }
                         continue;
                     }
-                    if (part2 == "pause")
+                    if (key == "pause")
                     {
                         frames.pause = int.Parse(value);
                         continue;
                     }
-                    if (part2 == "hide")
+                    if (key == "hide")
                     {
                         // Any other value falls through to the remaining checks, none of which
                         // match, and the line is ignored.
@@ -270,7 +268,7 @@ namespace GarsaNex
                             continue;
                         }
                     }
-                    if (part2 == "shapeTex")
+                    if (key == "shapeTex")
                     {
                         string[] w = value.Split(' ');
                         // Shape numbers count from 1 and the name must be quoted.
@@ -278,17 +276,17 @@ namespace GarsaNex
                         frames.texname = w[1].Substring(1, w[1].Length - 2);
                         continue;
                     }
-                    if (part2 == "chain")
+                    if (key == "chain")
                     {
                         frames.chain = value.Substring(1, value.Length - 2);
                         continue;
                     }
-                    if (part2 == "stopRecording")
+                    if (key == "stopRecording")
                     {
                         frames.stopRecording = true;
                         continue;
                     }
-                    if (part2 == "repeat")
+                    if (key == "repeat")
                     {
                         // The script gives total passes, so "repeat 3" stores 2 extra passes after
                         // the first.
@@ -296,7 +294,7 @@ namespace GarsaNex
                         continue;
                     }
 
-                    if (part2 == "camera")
+                    if (key == "camera")
                     {
                         string[] w = value.Split(' ');
                         float[] cam = new float[7];
@@ -333,7 +331,7 @@ namespace GarsaNex
                         }
                         continue;
                     }
-                    if (part2 == "light")
+                    if (key == "light")
                     {
                         string[] w = value.Split(' ');
                         float[] lightPosL = new float[3];
@@ -354,7 +352,7 @@ namespace GarsaNex
                         }
                         continue;
                     }
-                    if (part2 == "ground")
+                    if (key == "ground")
                     {
                         if (value == "yes" || value == "true")
                         {

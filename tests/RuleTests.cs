@@ -198,10 +198,10 @@ namespace GarsaNex.Tests
             Start(SampleActors());
             File.WriteAllText(Actors + "b.scn", "actor=\"Robot\"\n");
             MyOpenGL gl = MainPage.page.mygl;
-            Scene0.chainForward2 = "picfile=\"wall.png\"\nactor=\"Walker\"\nframes=1 1\nchain=\"b.scn\"\n";
+            Scene0.chainForwardDesc = "picfile=\"wall.png\"\nactor=\"Walker\"\nframes=1 1\nchain=\"b.scn\"\n";
             gl.OnUpdateFrame();
             Assert.IsType<ScriptedScene>(gl.Scene);
-            Assert.Null(Scene0.chainForward2);
+            Assert.Null(Scene0.chainForwardDesc);
             Assert.Empty(gl.Shapes);
             Assert.Equal(3, gl.TexDictionary.Count);
 

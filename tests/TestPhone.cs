@@ -36,7 +36,7 @@ namespace GarsaNex.Tests
             Output = new StringWriter();
             Console.SetOut(Output);
             Answer(picker);
-            Scene0.chainForward2 = null;
+            Scene0.chainForwardDesc = null;
             var activity = (MainActivity)Phone.Launch(typeof(MainActivity));
             Frames(2);
             return activity;

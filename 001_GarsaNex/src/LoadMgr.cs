@@ -34,8 +34,8 @@ namespace GarsaNex {
 		public void Load() {
 			XPLib.GetFileContents();
 		}
-		public void DoLoad(string name) {
-			Scene0.chainForward2 = name;
+		public void DoLoad(string sceneDesc) {
+			Scene0.chainForwardDesc = sceneDesc;
 			page.hideHelpButton();
 		}
 	}

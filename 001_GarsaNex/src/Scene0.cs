@@ -19,7 +19,7 @@ namespace GarsaNex
         float[] mouth;
         int tick, deg, count;
         public static string chainForward;
-        public static string chainForward2;
+        public static string chainForwardDesc;
 
         public Scene0()
         {
@@ -78,7 +78,7 @@ namespace GarsaNex
         {
             // A chosen scene, in either slot, or more than 60 counts ends this scene so Chain can
             // run.
-            if (chainForward != null || chainForward2 != null || count > 60)
+            if (chainForward != null || chainForwardDesc != null || count > 60)
             {
                 return false;
             }
@@ -121,13 +121,13 @@ namespace GarsaNex
                 Scene.nabeverseView.Scene = new ScriptedScene(sceneName);
 
             }
-            else if (chainForward2 != null)
+            else if (chainForwardDesc != null)
             {
-                string sceneName = chainForward2;
-                chainForward2 = null;
+                string sceneDesc = chainForwardDesc;
+                chainForwardDesc = null;
                 // The second slot hands the string itself to the scene as its script text rather
                 // than a file name.
-                Scene.nabeverseView.Scene = new ScriptedScene(sceneName, true);
+                Scene.nabeverseView.Scene = new ScriptedScene(sceneDesc, true);
             }
             else
             {

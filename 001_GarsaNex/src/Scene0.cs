@@ -27,7 +27,7 @@ namespace GarsaNex
             Scene.isScene0 = true;
             SetLight(new float[] { 1.5f, -5.0f, 4 });
             SetCamera(1, -8, 4, 0, 0, 4, 0);
-            Shape gnd = new Shape(new float[] { 19, 141,1,0,0, 0,1,0, 0,0,1, -2.5f,-2.5f,0, 5,5,5, 16777215,
+            Shape gnd = new Shape(new float[] { 19, Shape.SHAPETYPE_TEX_POLYGONS,1,0,0, 0,1,0, 0,0,1, -2.5f,-2.5f,0, 5,5,5, 16777215,
 				                                0 }, 0);
             ShapeWorker sw = ShapeWorker.Instance();
             // Tiles the ground texture five times each way, then resets the coordinates to 1 so
@@ -40,14 +40,14 @@ namespace GarsaNex
             // Eight records of 19 values each; the offsets passed below step by 19 to pick each
             // one.
             float[] gem = new float[]{
-                19,13, 1,0,0, 0,0,1, 0,-1,0, -0.5f,0,8,  1,1,1,65535,0,
-				19,130, 1,0,0, 0,1,0, 0,0,1, 0,0,1,   2,2,2,8355711,0,
-				19,136, 1,0,0, 0,0,1, 0,-1,0, -1.5f,0,7,   2,2,2,16777215,0,
-				19,142, 1,0,0, 0,0,1, 0,-1,0, 1.5f,0,7,   2,2,2,16777215,0,
-				19,133, 1,0,0, 0,0,1, 0,-1,0, 0,0,5,   2,2,2,16777215,0,
-				19,128, 1,0,0, 0,0,1, 0,-1,0, -2.5f,0,4,  2,2,2,16777215,0,
-                19,128, 1,0,0, 0,0,1, 0,-1,0, 2.5f,0,4,   2,2,2,16777215,0,
-				19,14, 1,0,0, 0,0,1, 0,-1,0, 0,2,6,   6,11,1, 32767,0
+                19,Shape.SHAPETYPE_POLYGONS, 1,0,0, 0,0,1, 0,-1,0, -0.5f,0,8,  1,1,1,65535,0,
+				19,Shape.SHAPETYPE_TEX_CYLINDER, 1,0,0, 0,1,0, 0,0,1, 0,0,1,   2,2,2,8355711,0,
+				19,Shape.SHAPETYPE_TEX_HEMISPHERE, 1,0,0, 0,0,1, 0,-1,0, -1.5f,0,7,   2,2,2,16777215,0,
+				19,Shape.SHAPETYPE_TEX_DISK, 1,0,0, 0,0,1, 0,-1,0, 1.5f,0,7,   2,2,2,16777215,0,
+				19,Shape.SHAPETYPE_TEX_CONE, 1,0,0, 0,0,1, 0,-1,0, 0,0,5,   2,2,2,16777215,0,
+				19,Shape.SHAPETYPE_TEX_CUBE, 1,0,0, 0,0,1, 0,-1,0, -2.5f,0,4,  2,2,2,16777215,0,
+                19,Shape.SHAPETYPE_TEX_CUBE, 1,0,0, 0,0,1, 0,-1,0, 2.5f,0,4,   2,2,2,16777215,0,
+				19,Shape.SHAPETYPE_DISK, 1,0,0, 0,0,1, 0,-1,0, 0,2,6,   6,11,1, 32767,0
             };
             new Shape(gem, 0).AddToShapes();
             new Shape(gem, 19).AddToShapes();
@@ -62,7 +62,7 @@ namespace GarsaNex
             double x = -1.30899693899574710368600536660291;
             // Rotation about the y axis stored as a 3x3 matrix at indexes 2 to 10; Update rewrites
             // these entries in place.
-            mouth = new float[] { 20,139, (float)Math.Cos(x),0,-(float)(Math.Sin(x)), 0,1,0, (float)(Math.Sin(x)),0,(float)(Math.Cos(x)), 0,0,2.8f,    1,1,1,   16711935,2,0 };
+            mouth = new float[] { 20,Shape.SHAPETYPE_TEX_CAPSULE, (float)Math.Cos(x),0,-(float)(Math.Sin(x)), 0,1,0, (float)(Math.Sin(x)),0,(float)(Math.Cos(x)), 0,0,2.8f,    1,1,1,   16711935,2,0 };
 
             new Shape(mouth, 0).AddToShapes();
 

@@ -19,8 +19,8 @@ namespace GarsaNex
         {
             SetCamera(0, -8, 4, 0, 0, 3, 0);
             // Two 19-value records, the backdrop at offset 0 and the ground at offset 19.
-            float[] bdrops = { 19,140, 1,0,0, 0,1,0, 0,0,1, 0,0,0,   100,100,100, 16777215,0,
-							   19,141, 1,0,0, 0,1,0, 0,0,1, -2.5f,-2.5f,0, 5,5,5, 16777215,0,
+            float[] bdrops = { 19,Shape.SHAPETYPE_TEX_EQUIRECT, 1,0,0, 0,1,0, 0,0,1, 0,0,0,   100,100,100, 16777215,0,
+							   19,Shape.SHAPETYPE_TEX_POLYGONS, 1,0,0, 0,1,0, 0,0,1, -2.5f,-2.5f,0, 5,5,5, 16777215,0,
             };
             new Shape(bdrops, 0).AddToSet();
             Shape gnd = new Shape(bdrops, 19);

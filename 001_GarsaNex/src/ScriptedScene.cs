@@ -137,8 +137,8 @@ namespace GarsaNex
                         }
 
                         value = value.Split('.')[0];
-                        float[] backdrops = { 19,140, 1,0,0, 0,1,0, 0,0,1, 0,0,0,   100,100,100, 16777215,0,
-							     19,141, 1,0,0, 0,1,0, 0,0,1, -2.5f,-2.5f,0, 5,5,5, 16777215,0,
+                        float[] backdrops = { 19,Shape.SHAPETYPE_TEX_EQUIRECT, 1,0,0, 0,1,0, 0,0,1, 0,0,0,   100,100,100, 16777215,0,
+							     19,Shape.SHAPETYPE_TEX_POLYGONS, 1,0,0, 0,1,0, 0,0,1, -2.5f,-2.5f,0, 5,5,5, 16777215,0,
                         };
 
                         if (Scene.nabeverseView.TexDictionary.ContainsKey(value))
@@ -356,7 +356,7 @@ namespace GarsaNex
                     {
                         if (value == "yes" || value == "true")
                         {
-                            Shape gnd = new Shape(new float[] { 19, 141,1,0,0, 0,1,0, 0,0,1, -2.5f,-2.5f,0, 5,5,5, 16777215,0 }, 0);
+                            Shape gnd = new Shape(new float[] { 19, Shape.SHAPETYPE_TEX_POLYGONS,1,0,0, 0,1,0, 0,0,1, -2.5f,-2.5f,0, 5,5,5, 16777215,0 }, 0);
                             ShapeWorker sw = ShapeWorker.Instance();
                             sw.TextureCoordinates(0, 0, 5, 0, 0, 5, 5, 5);
                             gnd.buf = sw.build_square_buf_tex();

@@ -806,7 +806,7 @@ namespace GarsaNex
         /// </summary>
         public float[] build_buf(int type, int num1, List<int> face_nvertices, int[] face_vertices, vertexw_type[] vertexw, normal_type[] normalw, vertexl_type[] vertexl, float[] vertex_s, float[] vertex_t)
         {
-            bool tmode = ((type & Types.TEXTURE_CODE) != 0 ? true : false);
+            bool tmode = (type & Types.TEXTURE_CODE) != 0;
             float[] buf = new float[GL_BUFSIZE];
             float[] nbuf;
             int nn, p, i, s, t, u;
@@ -855,7 +855,7 @@ namespace GarsaNex
 
                     // normal vector
 
-                    if ((type & 127) == Types.CONE || (type & 127) == Types.DISK)
+                    if ((type & Shape.SHAPETYPE_MASK) == Types.CONE || (type & Shape.SHAPETYPE_MASK) == Types.DISK)
                     {
                         buf[nn + 3] = normalw[v1].x;
                         buf[nn + 4] = normalw[v1].y;
@@ -941,11 +941,11 @@ namespace GarsaNex
                                     buf[nn + 18 + t] += 1f;
 
                             // pole and tip vertices take the mean s of their face
-                            if (((type & 127) == Types.SPHERE || (type & 127) == Types.HEMISPHERE) && i < 20)
+                            if (((type & Shape.SHAPETYPE_MASK) == Types.SPHERE || (type & Shape.SHAPETYPE_MASK) == Types.HEMISPHERE) && i < 20)
                                 buf[nn + 6] = (buf[nn + 12 + s] + buf[nn + 18 + t]) / 2f;
-                            else if ((type & 127) == Types.SPHERE && i > num1 - 1 - 20)
+                            else if ((type & Shape.SHAPETYPE_MASK) == Types.SPHERE && i > num1 - 1 - 20)
                                 buf[nn + 12 + s] = (buf[nn + 6] + buf[nn + 18 + t]) / 2f;
-                            else if ((type & 127) == Types.CONE || (type & 127) == Types.DISK)
+                            else if ((type & Shape.SHAPETYPE_MASK) == Types.CONE || (type & Shape.SHAPETYPE_MASK) == Types.DISK)
                                 buf[nn + 18 + t] = (buf[nn + 6] + buf[nn + 12 + s]) / 2f;
                         }
                         else
@@ -1023,7 +1023,7 @@ namespace GarsaNex
         {
             // Only the low 8 bits select the shape and texture variant, so higher flag bits are
             // ignored. An unknown type returns null. CIRCLE has no textured variant.
-            switch (type & 255)
+            switch (type & Shape.SHAPETYPE_MASK2)
             {
                 case (Types.SQUARE):
                     return square_buf;

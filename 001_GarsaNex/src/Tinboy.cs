@@ -38,7 +38,7 @@ namespace GarsaNex
             // The marker exists from frame 21 until frame 71.
             if (shape1.vanim.currentFrame == 21)
             {
-                circle = new Shape(new float[] { 19, 3, 1, 0, 0, 0, 0, 1, 0, -1, 0, 0, 0, 3, 1, 1, 1, 0xffffff, 0 }, 0);
+                circle = new Shape(new float[] { 19, Shape.SHAPETYPE_CIRCLE, 1, 0, 0, 0, 0, 1, 0, -1, 0, 0, 0, 3, 1, 1, 1, 0xffffff, 0 }, 0);
                 circle.owner = this;
                 circle.AddToTemp();
             }

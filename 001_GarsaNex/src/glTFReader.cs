@@ -54,7 +54,7 @@ namespace GarsaNex
                     isAnimation = true;
                     int pos1 = l.IndexOf(':');
                     int pos2 = l.IndexOf(',');
-                    s.type = 16;
+                    s.type = Shape.SHAPETYPE_VANIMATION;
                     s.vanim = new Shape.VAnim();
                     s.vanim.numSubshapes = 0; s.vanim.subshapes = new List<Shape.Subshape>();
                     s.vanim.pose = new float[12];
@@ -71,7 +71,7 @@ namespace GarsaNex
                     int pos2 = l.IndexOf(',');
                     v = 0;vAccum = 0;
                     isCapsule = false;
-                    s.type = 18;
+                    s.type = Shape.SHAPETYPE_TANIMATION;
                     s.tanim = new Shape.TAnim();
                     s.tanim.numShapes = 0; s.tanim.shapes = new List<Shape> { };
                     s.tanim.pose = new float[12];
@@ -226,7 +226,7 @@ namespace GarsaNex
                                     subshape.picname = imgName[matIndex[offset]].Split('.')[0].Substring(1);
                                 }
                                 subshape.isPatch = false;
-                                subshape.type = 17;
+                                subshape.type = Shape.SHAPETYPE_SUBSHAPE;
                                 s.vanim.numSubshapes += 1;
                                 s.vanim.subshapes.Add(subshape);
                                 vAccum += subshape.len;
@@ -260,7 +260,7 @@ namespace GarsaNex
                                         // translation, then the doubled scale, a packed colour
                                         // value and, for a capsule, the ratio of the third scale
                                         // component to the second.
-                                        trans = new float[]{20f, 11f,
+                                        trans = new float[]{20f, Shape.SHAPETYPE_CAPSULE,
                                                1 - 2 * (q.Y * q.Y + q.Z * q.Z),
                                                2 * (q.X * q.Y + q.Z * q.W),
                                                2 * (q.X * q.Z - q.Y * q.W),
@@ -285,7 +285,7 @@ namespace GarsaNex
                                         System.Numerics.Quaternion q = new System.Numerics.Quaternion(
                                                                                                         s.tanim.ctms[rotIndex], s.tanim.ctms[rotIndex+1],
                                                                                                         s.tanim.ctms[rotIndex + 2], s.tanim.ctms[rotIndex + 3]);
-                                        trans = new float[]{19f, 2f,
+                                        trans = new float[]{19f, Shape.SHAPETYPE_CYLINDER,
                                                1 - 2 * (q.Y * q.Y + q.Z * q.Z),
                                                2 * (q.X * q.Y + q.Z * q.W),
                                                2 * (q.X * q.Z - q.Y * q.W),
@@ -309,7 +309,7 @@ namespace GarsaNex
                                     System.Numerics.Quaternion q = new System.Numerics.Quaternion(
                                                                                                     s.tanim.ctms[rotIndex], s.tanim.ctms[rotIndex + 1],
                                                                                                     s.tanim.ctms[rotIndex + 2], s.tanim.ctms[rotIndex + 3]);
-                                    trans = new float[]{19f, 1f,
+                                    trans = new float[]{19f, Shape.SHAPETYPE_SPHERE,
                                                1 - 2 * (q.Y * q.Y + q.Z * q.Z),
                                                2 * (q.X * q.Y + q.Z * q.W),
                                                2 * (q.X * q.Z - q.Y * q.W),
@@ -332,7 +332,7 @@ namespace GarsaNex
                                     System.Numerics.Quaternion q = new System.Numerics.Quaternion(
                                                                                                     s.tanim.ctms[rotIndex], s.tanim.ctms[rotIndex + 1],
                                                                                                     s.tanim.ctms[rotIndex + 2], s.tanim.ctms[rotIndex + 3]);
-                                    trans = new float[]{19f, 5f,
+                                    trans = new float[]{19f, Shape.SHAPETYPE_CONE,
                                                1 - 2 * (q.Y * q.Y + q.Z * q.Z),
                                                2 * (q.X * q.Y + q.Z * q.W),
                                                2 * (q.X * q.Z - q.Y * q.W),
@@ -357,7 +357,7 @@ namespace GarsaNex
                                     System.Numerics.Quaternion q = new System.Numerics.Quaternion(
                                                                                                     s.tanim.ctms[rotIndex], s.tanim.ctms[rotIndex + 1],
                                                                                                     s.tanim.ctms[rotIndex + 2], s.tanim.ctms[rotIndex + 3]);
-                                    trans = new float[]{19f, 19f,
+                                    trans = new float[]{19f, Shape.SHAPETYPE_CUSTOM,
                                                1 - 2 * (q.Y * q.Y + q.Z * q.Z),
                                                2 * (q.X * q.Y + q.Z * q.W),
                                                2 * (q.X * q.Z - q.Y * q.W),
@@ -449,7 +449,7 @@ namespace GarsaNex
                                 subshape.nu = (subshape.len / (v - 1)) / 32 / 2;
                             }
                             subshape.isPatch = true;
-                            subshape.type = 17;
+                            subshape.type = Shape.SHAPETYPE_SUBSHAPE;
                             s.vanim.numSubshapes += 1;
                             s.vanim.subshapes.Add(subshape);
                             vAccum += subshape.len;
@@ -470,7 +470,7 @@ namespace GarsaNex
                                 System.Numerics.Quaternion q = new System.Numerics.Quaternion(
                                                                                                 s.tanim.ctms[rotIndex], s.tanim.ctms[rotIndex + 1],
                                                                                                 s.tanim.ctms[rotIndex + 2], s.tanim.ctms[rotIndex + 3]);
-                                trans = new float[]{19f, 19f,
+                                trans = new float[]{19f, Shape.SHAPETYPE_CUSTOM,
                                                1 - 2 * (q.Y * q.Y + q.Z * q.Z),
                                                2 * (q.X * q.Y + q.Z * q.W),
                                                2 * (q.X * q.Z - q.Y * q.W),

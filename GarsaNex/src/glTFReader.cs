@@ -208,7 +208,7 @@ namespace GarsaNex
                             // extra 1 in the length.
                             type = l.Substring(pos1 + 18, pos2 - pos1 - 19);
                         }
-                        // anothor shape
+                        // another shape
                         if (!l.EndsWith("["))
                         {
                             if (isAnimation)
@@ -620,11 +620,11 @@ namespace GarsaNex
             // Bytes 4 to 11 hold the version and the total length as two 32-bit integers.
             Buffer.BlockCopy(data, 4, ver, 0, 8);
             // gltf data
-            int[] chunk0Lenght = new int[1];
+            int[] chunk0Length = new int[1];
             byte[] chunk0Type = new byte[4];
-            Buffer.BlockCopy(data, 0 + 12, chunk0Lenght, 0, 4);
+            Buffer.BlockCopy(data, 0 + 12, chunk0Length, 0, 4);
             Buffer.BlockCopy(data, 4 + 12, chunk0Type, 0, 4);
-            int offset = chunk0Lenght[0];
+            int offset = chunk0Length[0];
             string type = Encoding.UTF8.GetString(chunk0Type,0,chunk0Type.Length);
             byte[] cnt0 = new byte[offset];
             // The text chunk starts after the 12-byte header and its own 8-byte length and type
@@ -635,13 +635,13 @@ namespace GarsaNex
             {
                 fs.Write(cnt0, 0, cnt0.Length);
             }
-            chunk0Lenght = new int[1];
+            chunk0Length = new int[1];
             chunk0Type = new byte[4];
             // The second chunk header follows the first chunk content directly; its type and
             // length are read but not used further.
-            Buffer.BlockCopy(data, 8 + 12 + offset, chunk0Lenght, 0, 4);
+            Buffer.BlockCopy(data, 8 + 12 + offset, chunk0Length, 0, 4);
             Buffer.BlockCopy(data, 12 + 12 + offset, chunk0Type, 0, 4);
-            offset = chunk0Lenght[0];
+            offset = chunk0Length[0];
             type = Encoding.UTF8.GetString(chunk0Type, 0, chunk0Type.Length);
         }
     }

@@ -155,7 +155,7 @@ namespace GarsaNex.Droid
         }
 
 
-        public string ReadFromUri(Uri uri,bool getAccess)
+        public string ReadFromUri(Uri uri,bool isScene)
         {
             string ret = null;
 
@@ -201,7 +201,7 @@ namespace GarsaNex.Droid
                 // Only the scene file read passes true. Its text is stored as the scene
                 // description and handed to DoLoad, while actor reads pass false and only return
                 // the text.
-                if (getAccess && ret != null)
+                if (isScene && ret != null)
                 {
                     MainPage.sceneDesc = ret;
                     MainPage.loadMgr.DoLoad(MainPage.sceneDesc);

@@ -1,10 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
-
 namespace GarsaNex
 {
     /// <summary>
